@@ -9,6 +9,7 @@ namespace EfileUpload
     using DocumentFormat.OpenXml.Spreadsheet;
 
     using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
+    using Color = System.Drawing.Color;
     using Font = DocumentFormat.OpenXml.Spreadsheet.Font;
     using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
 

@@ -44,7 +44,7 @@ namespace EfileUpload
                         if (workingDirectory != null)
                         {
                             // make a copy of the template and write it to the uploaded folder
-                            const string TEMPLATE_FILE = @"Template\template.xlsx";
+                            const string TEMPLATE_FILE = @"Template/template.xlsx";
                             var sTemplatFile = Path.Combine(workingDirectory, TEMPLATE_FILE);
 
                             var uploadFolder = Path.GetDirectoryName(fullFileName);
@@ -88,14 +88,17 @@ namespace EfileUpload
                                          };
 
                     
-                    // On failure PostXml returns an empty string, and deserializing it yields
-                    // null, so OutputResults then fails with a null reference.
                     var response = PostXml(
                         args[3].Trim() + @"/json/UploadExcelFileData",
                         JsonConvert.SerializeObject(uploadData),
                         ref strError);
 
                     Logger.Trace("The response is:{0}{1}", Environment.NewLine, response);
+                    if (string.IsNullOrEmpty(response))
+                    {
+                        WriteToConsole("Error", strError);
+                        return;
+                    }
                     
                     var results = JsonConvert.DeserializeObject<RootObject>(response);
 
