@@ -107,16 +107,14 @@ namespace UploadService
                 foreach (var sheet in workbookPart.Workbook.Descendants<Sheet>())
                 {
                     var rows = ((WorksheetPart)workbookPart.GetPartById(sheet.Id)).Worksheet.Descendants<Row>().ToList();
-                    var headers = rows.Take(1).SelectMany(r => r.Elements<Cell>())
-                        .Where(c => Text(c, sharedStrings) != string.Empty)
-                        .ToDictionary(Column, c => Text(c, sharedStrings));
+                    var headers = rows.Count > 0 ? FilledCells(rows[0], sharedStrings) : new Dictionary<string, string>();
                     var sheetForms = Math.Max(rows.Count - 1, 0);
                     forms += sheetForms;
                     details.Add(string.Format("Sheet '{0}': {1} forms", sheet.Name, sheetForms));
                     foreach (var row in rows.Skip(1))
                     {
-                        var filled = row.Elements<Cell>().Where(c => Text(c, sharedStrings) != string.Empty).Select(Column).ToList();
-                        foreach (var header in headers.Where(h => !filled.Contains(h.Key)))
+                        var filled = FilledCells(row, sharedStrings);
+                        foreach (var header in headers.Where(h => !filled.ContainsKey(h.Key)))
                         {
                             details.Add(string.Format("Sheet '{0}' row {1}: '{2}' is empty", sheet.Name, row.RowIndex, header.Value));
                             errors = true;
@@ -138,9 +136,13 @@ namespace UploadService
                        };
         }
 
-        private static string Column(Cell cell)
+        // the row's non-empty cells, by column letters
+        private static Dictionary<string, string> FilledCells(Row row, SharedStringTable sharedStrings)
         {
-            return new string(cell.CellReference.Value.TakeWhile(char.IsLetter).ToArray());
+            return row.Elements<Cell>()
+                .Select(c => new { Column = new string(c.CellReference.Value.TakeWhile(char.IsLetter).ToArray()), Text = Text(c, sharedStrings) })
+                .Where(c => c.Text != string.Empty)
+                .ToDictionary(c => c.Column, c => c.Text);
         }
 
         private static string Text(Cell cell, SharedStringTable sharedStrings)
