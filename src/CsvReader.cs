@@ -11,7 +11,7 @@ namespace EfileUpload
         {
             using (var sr = new StreamReader(fileName))
             {
-                var convertedFileData = new ConvertedExcelFileData();
+                var convertedFileData = new ConvertedExcelFileData { Headers = new List<string>() };
                 string line;
 
                 var cnt = 0;
@@ -19,7 +19,7 @@ namespace EfileUpload
                 var dataRows = new List<List<string>>();
 
                 // Lines without a tab are skipped but still counted, so a tab-less first line
-                // means no headers are ever set.
+                // leaves the headers empty.
                 while ((line = sr.ReadLine()) != null)
                 {
                     cnt++;
@@ -29,8 +29,7 @@ namespace EfileUpload
                         if (items.Length != 0)
                         {      
                             // Only the first physical line becomes the header row; Headers stays
-                            // null if that line has no tab, and UpdateExcel then fails when it
-                            // reads Headers.
+                            // empty if that line has no tab.
                             if (cnt == 1)
                             {
                                 var headers = items.ToList();

@@ -64,9 +64,9 @@ namespace EfileUpload
 
         public void UpdateExcel(string fn, ConvertedExcelFileData data)
         {
-            // Opens the copied template for editing; nothing here disposes the document if a step
+            // Opens the copied template for editing; the document is disposed even if a step
             // throws before Close.
-            var d = SpreadsheetDocument.Open(fn, true);
+            using var d = SpreadsheetDocument.Open(fn, true);
 
             // update the document properties
             d.PackageProperties.Title = "2016 Template";

@@ -41,6 +41,10 @@ namespace EfileUpload.Tests
             Assert.Contains("UserID = user7", output);
             Assert.Contains("Success = True", output);
             Assert.Single(Directory.GetFiles(this.folder, "*.xlsx"));
+
+            // a first line with no tab gives no headers, and the rows are still converted
+            File.WriteAllText(csv, "Form,Name\nSheetA\tAnn\n");
+            Assert.Contains("FormsCreated = 1", Run(csv, "user7", "My title", this.baseAddress));
         }
 
         [Fact]
