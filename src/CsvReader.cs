@@ -32,8 +32,7 @@ namespace EfileUpload
                             // empty if that line has no tab.
                             if (cnt == 1)
                             {
-                                var headers = items.ToList();
-                                convertedFileData.Headers = headers;
+                                convertedFileData.Headers = items.ToList();
                             }
                             else
                             {

@@ -100,9 +100,7 @@ namespace EfileUpload
                 sheetId = sheets.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1u;
             }
 
-            var sheetName = data.SheetName;
-
-            var sheet = new Sheet { Id = relId, SheetId = sheetId, Name = sheetName };
+            var sheet = new Sheet { Id = relId, SheetId = sheetId, Name = data.SheetName };
             sheets.Append(sheet);
 
             uint rowIndex = 0;
