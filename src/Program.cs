@@ -7,6 +7,7 @@ namespace EfileUpload
     using System.Linq;
     using System.Net;
     using System.Reflection;
+    using System.Threading;
     using Newtonsoft.Json;
     using NLog;
 
@@ -149,9 +150,9 @@ namespace EfileUpload
                 {
                     Logger.Trace("posting the following data to the web service: {0}{1}", Environment.NewLine, data);
 
-                    // A timeout of -1 means the request waits with no limit, overriding the
+                    // An infinite timeout means the request waits with no limit, overriding the
                     // constructor default.
-                    wb.Timeout = -1;
+                    wb.Timeout = Timeout.Infinite;
                     wb.Headers[HttpRequestHeader.ContentType] = "application/json";
 
                     return wb.UploadString(uri, data);
